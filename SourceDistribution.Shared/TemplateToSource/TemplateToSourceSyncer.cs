@@ -38,8 +38,7 @@ public sealed class TemplateToSourceSyncer(ConsoleSyncLogger logger)
         {
             var relative = template.Substring(source_root.Length, template.Length - source_root.Length - ".pp".Length);
             var text = File.ReadAllText(template);
-            if (options.PreprocessorValues.Count > 0)
-                text = token.Replace(text, m => options.PreprocessorValues.TryGetValue(m.Groups[1].Value, out var value) ? value : m.Value);
+            text = token.Replace(text, m => options.PreprocessorValues.TryGetValue(m.Groups[1].Value, out var value) ? value : m.Value);
             WriteIfChanged(Path.Combine(target_root, relative), text);
             synced.Add(relative.Replace(Path.DirectorySeparatorChar, '/'));
         }
