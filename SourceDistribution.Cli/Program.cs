@@ -247,7 +247,7 @@ clp_command.SetAction((result, cancellation_token) =>
     var props_raw = result.GetValue(clp_property_option) ?? [];
 
     // The short id strips every dot, e.g. "daldelio.Shared.Collections" becomes
-    // "lrSharedCollections", and is substituted into both build files.
+    // "daldelioSharedCollections", and is substituted into both build files.
     var package_id_short = package_name.Replace(".", "");
 
     // Keys are case-sensitive here; a repeated key keeps the last value.
@@ -269,11 +269,11 @@ clp_command.SetAction((result, cancellation_token) =>
 
     // Generate csproj
     var csproj_content = LibraryProjectGenerator.Generate(package_refs, framework_refs, project_refs, custom_props);
-    // The embedded props resource has a different name from the file written, which must be
-    // "LibraryProject.props" because the generated project imports that exact name.
     File.WriteAllText(Path.Combine(output_dir, package_name + ".csproj"), csproj_content);
 
     // Write LibraryProject.props
+    // The embedded props resource has a different name from the file written, which must be
+    // "LibraryProject.props" because the generated project imports that exact name.
     File.WriteAllText(
         Path.Combine(output_dir, "LibraryProject.props"),
         EmbeddedResources.LibraryProjectProps());
